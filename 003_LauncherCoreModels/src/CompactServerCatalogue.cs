@@ -793,10 +793,10 @@ public sealed partial class CompactServerCatalogue
     }
 
     /// <summary>
-    /// Text overload used for caller-supplied hosts; it delegates through a span of the string.
+    /// Text overload used for caller-supplied hosts; it delegates through the string's UTF-8 bytes.
     /// </summary>
     private static bool TryParseIPv4(string value, out uint ip) =>
-        TryParseIPv4(value.AsSpan(), out ip);
+        TryParseIPv4(Encoding.UTF8.GetBytes(value), out ip);
 
     /// <summary>
     /// Accepts exactly four dot-separated groups of one to three decimal digits, each no more than

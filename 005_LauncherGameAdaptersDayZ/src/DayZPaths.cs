@@ -6,6 +6,8 @@
  * cached, so each call scans the disk again. I/O failures are swallowed and come back as null,
  * zero, false or a skipped entry.
  */
+using Launcher.Core.Steam;
+
 namespace Launcher.GameAdapters.DayZ;
 
 public static class DayZPaths
@@ -232,50 +234,5 @@ public static class DayZPaths
         }
     }
 
-    public static IEnumerable<string> SteamLibraryFolders()
-    {
-        var folders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var steamRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Steam");
-        if (Directory.Exists(steamRoot))
-            folders.Add(steamRoot);
-
-        var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        if (!string.IsNullOrEmpty(userProfile))
-        {
-            // The Linux-style and macOS-style roots are added without an existence check, and the
-            // libraryfolders.vdf check below filters them.
-            folders.Add(Path.Combine(userProfile, ".steam", "steam"));
-            folders.Add(Path.Combine(userProfile, "Library", "Application Support", "Steam"));
-        }
-
-        // ToList takes a snapshot because the loop adds to the set, and changing a HashSet while
-        // enumerating it throws.
-        foreach (var root in folders.ToList())
-        {
-            var libraryFile = Path.Combine(root, "steamapps", "libraryfolders.vdf");
-
-            if (!File.Exists(libraryFile))
-                continue;
-
-            try
-            {
-                var text = File.ReadAllText(libraryFile);
-                foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(text, "\"path\"\\s+\"([^\"]+)\""))
-                {
-                    // Doubled backslashes in the file, as in D:\\Games, become single ones before
-                    // the existence check.
-                    var path = match.Groups[1].Value.Replace("\\\\", "\\");
-                    if (Directory.Exists(path))
-                        folders.Add(path);
-                }
-            }
-            catch
-            {
-                // Best-effort only.
-            }
-        }
-
-        // May still contain the profile-based roots even when they don't exist.
-        return folders;
-    }
+    public static IEnumerable<string> SteamLibraryFolders() => SteamLibraryLocator.SteamLibraryFolders();
 }

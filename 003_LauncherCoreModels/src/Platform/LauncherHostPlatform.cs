@@ -1,0 +1,9 @@
+namespace Launcher.Core.Platform;
+
+/// <summary>
+/// The operating system the launcher runs on.
+/// </summary>
+public sealed record LauncherHostPlatform(bool IsWindows, bool IsLinux)
+{
+    public static LauncherHostPlatform Current { get; } = new(OperatingSystem.IsWindows(), OperatingSystem.IsLinux());
+}
