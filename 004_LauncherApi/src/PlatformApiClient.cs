@@ -84,7 +84,7 @@ public sealed partial class PlatformApiClient
             AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate | DecompressionMethods.Brotli,
         });
         client.DefaultRequestHeaders.Accept.ParseAdd("application/json");
-        return new PlatformApiClient(client, baseUrl, ProductionBackupCatalogueUrl);
+        return new PlatformApiClient(client, baseUrl, LauncherApiDefaults.ResolveStaticServerListUrl(ProductionBackupCatalogueUrl));
     }
 
     // ---- Launcher config & announcements ------------------------------------
@@ -531,8 +531,8 @@ public sealed partial class PlatformApiClient
         window.BusiestHourUtc);
 
     /// <summary>
-    /// Mods are mapped the same way as in GetServerModsAsync, and a null allowlisted-flag list
-    /// becomes empty.
+    /// Mods are mapped the same way as in GetServerModsAsync, a null allowlisted-flag list
+    /// becomes empty, and the signature is carried for the verifier.
     /// </summary>
     private static LaunchManifest Map(LaunchManifestDto m) => new(
         m.Version,
@@ -547,7 +547,8 @@ public sealed partial class PlatformApiClient
             PasswordRequired: m.Fields.PasswordRequired,
             Mods: m.Fields.Mods.Select(x => new ModReference(x.Provider, x.ExternalId, x.Name, x.Required, x.LoadOrder, x.Dependencies ?? [])).ToList(),
             ConnectProfile: m.Fields.ConnectProfile,
-            ExtraAllowlistedFlags: m.Fields.ExtraAllowlistedFlags ?? []));
+            ExtraAllowlistedFlags: m.Fields.ExtraAllowlistedFlags ?? []),
+        m.Signature is null ? null : new LaunchManifestSignature(m.Signature.KeyId, m.Signature.Value));
 }
 
 /// <summary>
