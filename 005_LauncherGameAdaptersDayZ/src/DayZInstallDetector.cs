@@ -1,0 +1,26 @@
+using Launcher.Core.Abstractions;
+
+namespace Launcher.GameAdapters.DayZ;
+
+/// <summary>
+/// Finds a BattlEye-enabled DayZ install (DayZ_BE.exe) in the Steam libraries; the BattlEye
+/// launcher starts the game executable named after -exe.
+/// </summary>
+public sealed class DayZInstallDetector : IGameInstallDetector
+{
+    public const string BattlEyeExecutable = "DayZ_BE.exe";
+
+    public string GameId => "dayz";
+
+    public Task<GameInstallation?> DetectAsync(CancellationToken cancellationToken = default)
+    {
+        foreach (var directory in DayZPaths.CandidateInstallDirectories())
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var executable = Path.Combine(directory, BattlEyeExecutable);
+            if (File.Exists(executable))
+                return Task.FromResult<GameInstallation?>(new GameInstallation(directory, executable, ["-exe", "DayZ_x64.exe"]));
+        }
+        return Task.FromResult<GameInstallation?>(null);
+    }
+}
