@@ -35,7 +35,7 @@ public sealed class PlatformApiClientTests(PlatformStandIn platform)
         var handler = new CountingHandler();
         var client = Client(handler);
         var reports = new List<(int, int?)>();
-        var first = await client.SyncCompactCatalogueAsync(new Inline(reports.Add));
+        var first = await client.SyncCompactCatalogueAsync(new Launcher.Tests.Infrastructure.Inline<(int, int?)>(reports.Add));
         Assert.Equal(8, first.Count);
         Assert.Equal((8, (int?)8), reports[^1]);
 
@@ -147,10 +147,5 @@ public sealed class PlatformApiClientTests(PlatformStandIn platform)
         Assert.Equal("Livonia PvE Community", client.GetCompactServer(catalogue, "livonia-pve", requireRules: false)!.Name);
         Assert.Equal("a3-altis-koth", client.GetCompactServer(catalogue, "steam:127.0.0.5:2303", requireRules: true)!.Id);
         Assert.Null(client.GetCompactServer(catalogue, "steam:127.0.0.5:9999", requireRules: false));
-    }
-
-    private sealed class Inline(Action<(int, int?)> report) : IProgress<(int, int?)>
-    {
-        public void Report((int, int?) value) => report(value);
     }
 }
