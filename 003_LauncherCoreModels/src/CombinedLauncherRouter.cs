@@ -1,3 +1,5 @@
+using System.Diagnostics.CodeAnalysis;
+
 namespace Launcher.Core;
 
 /// <summary>
@@ -22,6 +24,6 @@ public static class CombinedLauncherRouter
         return string.IsNullOrEmpty(requested) ? null : requested;
     }
 
-    public static bool IsSupportedGame(string? gameId) =>
+    public static bool IsSupportedGame([NotNullWhen(true)] string? gameId) =>
         gameId is not null && SupportedGames.Contains(gameId, StringComparer.OrdinalIgnoreCase);
 }

@@ -157,7 +157,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             _favoriteIds,
             _recentIds,
             filter,
-            limit: 400);
+            maxResults: 400);
 
         ReplaceServers(rows);
         UpdateFilterState();
@@ -475,7 +475,8 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             LaunchButtonLabel = "Join";
             var progress = new Progress<(int Loaded, int? Expected)>(p =>
             {
-                if (generation != _loadGeneration)
+                // Reports are posted, so one can arrive after the sync has already finished.
+                if (generation != _loadGeneration || !IsLoading)
                 {
                     return;
                 }

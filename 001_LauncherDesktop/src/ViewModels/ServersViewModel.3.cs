@@ -12,7 +12,7 @@ namespace Launcher.Desktop.ViewModels;
 
 public partial class ServersViewModel : ViewModelBase, IDisposable
 {
-    public ObservableCollection<string> GameOptions { get; }
+    public ObservableCollection<string> GameOptions { get; } = [DefaultGameSelectionName];
 
     [RelayCommand]
     private async Task ToggleFavoriteAsync()

@@ -24,7 +24,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         SettingsStore.Current.Windowed,
         SettingsStore.Current.DoLogs);
 
-    private async Task HandleDeepLinkAsync(string uri)
+    public async Task OpenDeepLinkAsync(string uri)
     {
         if (!DeepLinkParser.TryParseServerId(uri, out var serverId))
         {

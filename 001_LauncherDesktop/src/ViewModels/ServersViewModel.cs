@@ -154,6 +154,8 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
     public LauncherSettingsStore SettingsStore { get; }
     public PlatformApiClient ApiClient => _api;
     public DayZWorkshopContentService Workshop => _workshop;
+    /// <summary>The Workshop service of the game this launcher runs for, which the Mods page lists.</summary>
+    public IWorkshopContentService LauncherGameWorkshop => ProductProfile.IsArma3 ? _arma3Workshop : _workshop;
 
     public ServersViewModel(
         LauncherSettingsStore? settingsStore = null,
@@ -185,23 +187,23 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             joinVerifier,
             new IGameLaunchAdapter[]
             {
-                new DayZLaunchAdapter(() => SettingsStore.Current.DayZLaunch),
+                new DayZLaunchAdapter(BuildUserLaunchOptions),
                 new Arma3LaunchAdapter()
             },
             new SafeProcessLauncher(_logger),
-            diagnosticLogger: _logger,
-            workshopContentServices: new IWorkshopContentService[]
+            logger: _logger,
+            workshopServices: new IWorkshopContentService[]
             {
                 _workshop,
-                new Arma3WorkshopContentService()
+                _arma3Workshop
             },
-            gameInstallDetectors: new IGameInstallDetector[]
+            installDetectors: new IGameInstallDetector[]
             {
-                new DayZInstallDetector(),
-                new Arma3InstallDetector()
+                _joinInstallDetector,
+                _joinArma3InstallDetector
             },
-            useDryRun: () => SettingsStore.Current.UseLaunchDryRun,
-            authorizationPolicy: _accessPolicy);
+            forceWorkshopDownloads: () => SettingsStore.Current.ForceWorkshopDownloads,
+            accessPolicy: _accessPolicy);
 
         RealLaunchEnabled = true;
         WorkshopDownloadsEnabled = true;
