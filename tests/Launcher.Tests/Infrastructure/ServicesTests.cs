@@ -27,7 +27,7 @@ public sealed class ServicesTests(PlatformStandIn platform) : IDisposable
     {
         var logger = new FileDiagnosticLogger(Path.Combine(_home.Root, "launcher.log"));
         var release = await new ReleaseUpdater(Api(new CountingHandler()), logger).CheckForUpdatesAsync();
-        Assert.EndsWith("/downloads/launcher-2.0.0.zip", release.DownloadUrl);
+        Assert.EndsWith("/downloads/launcher-99.0.0.zip", release.DownloadUrl);
         Assert.Equal(64, release.Sha256!.Length);
         var newer = await new ReleaseUpdater(Api(new CountingHandler(_ => Release("999.0"))), logger).CheckForUpdatesAsync();
         Assert.Equal((true, "999.0"), (newer.UpdateAvailable, newer.LatestVersion));

@@ -11,7 +11,7 @@ namespace Launcher.Tests.Support;
 public sealed class TestHome : IDisposable
 {
     private static readonly string[] Settings =
-        ["HOME", "XDG_DATA_HOME", "XDG_RUNTIME_DIR", "STEAM_STANDIN_DIR", "STEAMCMD_PATH", "STEAMCMD_STANDIN_DIR", "PATH", "XDG_OPEN_LOG", "GAME_STANDIN_LOG"];
+        ["HOME", "XDG_DATA_HOME", "XDG_RUNTIME_DIR", "STEAM_STANDIN_DIR", "STEAMCMD_PATH", "STEAMCMD_STANDIN_DIR", "TALDANO_API_BASE_URL", "PATH", "XDG_OPEN_LOG", "GAME_STANDIN_LOG"];
     private readonly Dictionary<string, string?> _saved = Settings.ToDictionary(name => name, Environment.GetEnvironmentVariable);
 
     public TestHome()
