@@ -523,8 +523,8 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             if (_catalogue.Count > 0)
             {
                 Error = "";
-                Status = VisibleStatusLabel("offline");
                 ApplyLocalFilter();
+                Status = VisibleStatusLabel("offline");
             }
             else
             {

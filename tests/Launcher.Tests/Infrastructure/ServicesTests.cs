@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
 using Launcher.Api;
@@ -92,42 +91,23 @@ public sealed class ServicesTests(PlatformStandIn platform) : IDisposable
     [Fact]
     public async Task DiscordPresenceAgainstTheClientStandIn()
     {
-        var runtime = Directory.CreateDirectory(Path.Combine(_home.Root, "run")).FullName;
-        Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", runtime);
-        var output = new List<string>();
-        using var discord = Process.Start(new ProcessStartInfo("dotnet")
-        {
-            ArgumentList = { Path.Combine(Repo.Root, "stubs", "DiscordClient", "bin", Repo.Configuration, "net10.0", "DiscordClientStandIn.dll") },
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-        })!;
-        discord.OutputDataReceived += (_, e) => { if (e.Data is not null) lock (output) output.Add(e.Data); };
-        discord.BeginOutputReadLine();
-        try
-        {
-            await Until(() => File.Exists(Path.Combine(runtime, "discord-ipc-0")));
-            var service = new DiscordPresenceService(new FileDiagnosticLogger());
-            var joins = new List<string>();
-            service.JoinRequested += id => { lock (joins) joins.Add(id); };
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-            await service.InitializeAsync(new DiscordLauncherConfig(true, "123456789012345678", "launcher"), true, timeout.Token);
-            Assert.True(service.IsInitialized);
+        using var discord = new DiscordStandIn(_home);
+        var service = new DiscordPresenceService(new FileDiagnosticLogger());
+        var joins = new List<string>();
+        service.JoinRequested += id => { lock (joins) joins.Add(id); };
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        await service.InitializeAsync(new DiscordLauncherConfig(true, "123456789012345678", "launcher"), true, timeout.Token);
+        Assert.True(service.IsInitialized);
 
-            await service.SetBrowsingAsync();
-            await Until(() => Lines(output).Any(line => line.Contains("Browsing DayZ servers")));
-            var server = new ServerSummary("srv-1", "Deer Isle Survival", "online", "NA", "deerisle", 40, 80, null, true, true, 2);
-            await service.SetPlayingAsync(server, DateTimeOffset.UtcNow);
-            await Until(() => Lines(output).Any(line => line.Contains("Playing on Deer Isle Survival") && line.Contains("\"join\":\"srv-1\"")));
+        await service.SetBrowsingAsync();
+        await Until(() => discord.Lines.Any(line => line.Contains("Browsing DayZ servers")));
+        var server = new ServerSummary("srv-1", "Deer Isle Survival", "online", "NA", "deerisle", 40, 80, null, true, true, 2);
+        await service.SetPlayingAsync(server, DateTimeOffset.UtcNow);
+        await Until(() => discord.Lines.Any(line => line.Contains("Playing on Deer Isle Survival") && line.Contains("\"join\":\"srv-1\"")));
 
-            await discord.StandardInput.WriteLineAsync("join srv-1");
-            await discord.StandardInput.FlushAsync();
-            await Until(() => Lines(joins).Contains("srv-1"));
-            await service.DisposeAsync();
-        }
-        finally
-        {
-            discord.Kill();
-        }
+        await discord.SendJoinAsync("srv-1");
+        await Until(() => Lines(joins).Contains("srv-1"));
+        await service.DisposeAsync();
     }
 
     private static string[] Lines(List<string> lines)

@@ -98,3 +98,45 @@ public static class Repo
         return directory.FullName;
     }
 }
+
+/// <summary>
+/// Runs the Discord client stand-in on a socket under the test HOME.
+/// </summary>
+public sealed class DiscordStandIn : IDisposable
+{
+    private readonly Process _process;
+    private readonly List<string> _output = [];
+
+    public DiscordStandIn(TestHome home)
+    {
+        var runtime = Directory.CreateDirectory(Path.Combine(home.Root, "run")).FullName;
+        Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", runtime);
+        _process = Process.Start(new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { Path.Combine(Repo.Root, "stubs", "DiscordClient", "bin", Repo.Configuration, "net10.0", "DiscordClientStandIn.dll") },
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+        })!;
+        _process.OutputDataReceived += (_, e) => { if (e.Data is not null) lock (_output) _output.Add(e.Data); };
+        _process.BeginOutputReadLine();
+        for (var i = 0; i < 200 && !Lines.Any(line => line.StartsWith("listening")); i++)
+            Thread.Sleep(25);
+    }
+
+    public string[] Lines
+    {
+        get { lock (_output) return _output.ToArray(); }
+    }
+
+    public async Task SendJoinAsync(string secret)
+    {
+        await _process.StandardInput.WriteLineAsync("join " + secret);
+        await _process.StandardInput.FlushAsync();
+    }
+
+    public void Dispose()
+    {
+        _process.Kill();
+        _process.Dispose();
+    }
+}
