@@ -189,7 +189,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         var count = 0;
         if (!string.IsNullOrWhiteSpace(Search)) count++;
         if (SelectedView != "All") count++;
-        if (SelectedGame != "DayZ") count++;
+        if (SelectedGame != DefaultGameSelectionName) count++;
         if (SelectedRegion != "All regions") count++;
         if (SelectedMap != "All maps") count++;
         if (SelectedServerType != "Any") count++;
@@ -292,7 +292,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         {
             Search = "";
             SelectedView = "All";
-            SelectedGame = "DayZ";
+            SelectedGame = DefaultGameSelectionName;
             SelectedRegion = "All regions";
             SelectedMap = "All maps";
             SelectedServerType = "Any";

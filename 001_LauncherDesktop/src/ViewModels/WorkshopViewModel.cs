@@ -66,7 +66,7 @@ public sealed partial class WorkshopViewModel : ViewModelBase, IDisposable
             foreach (var mod in installed)
                 Mods.Add(new InstalledWorkshopModRowViewModel(mod, usage.GetValueOrDefault(mod.WorkshopId)));
             HighlightedMod = null;
-            Status = installed.Count == 0 ? "No Workshop mods are installed." : CandidatesSummary;
+            Status = installed.Count == 0 ? "No Workshop mods are installed." : "";
         }
         catch (Exception ex)
         {
