@@ -12,15 +12,6 @@ public sealed class Arma3InstallDetector : IGameInstallDetector
 
     public string GameId => "arma3";
 
-    public Task<GameInstallation?> DetectAsync(CancellationToken cancellationToken = default)
-    {
-        foreach (var directory in SteamLibraryLocator.CommonInstallDirectories("Arma 3"))
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            var executable = Path.Combine(directory, LauncherExecutable);
-            if (File.Exists(executable))
-                return Task.FromResult<GameInstallation?>(new GameInstallation(directory, executable, ["-noLauncher", "-useBE"]));
-        }
-        return Task.FromResult<GameInstallation?>(null);
-    }
+    public Task<GameInstallation?> DetectAsync(CancellationToken cancellationToken = default) =>
+        GameInstallation.FindAsync(SteamLibraryLocator.CommonInstallDirectories("Arma 3"), LauncherExecutable, ["-noLauncher", "-useBE"], cancellationToken);
 }

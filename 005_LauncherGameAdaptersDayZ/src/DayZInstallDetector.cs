@@ -12,15 +12,6 @@ public sealed class DayZInstallDetector : IGameInstallDetector
 
     public string GameId => "dayz";
 
-    public Task<GameInstallation?> DetectAsync(CancellationToken cancellationToken = default)
-    {
-        foreach (var directory in DayZPaths.CandidateInstallDirectories())
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            var executable = Path.Combine(directory, BattlEyeExecutable);
-            if (File.Exists(executable))
-                return Task.FromResult<GameInstallation?>(new GameInstallation(directory, executable, ["-exe", "DayZ_x64.exe"]));
-        }
-        return Task.FromResult<GameInstallation?>(null);
-    }
+    public Task<GameInstallation?> DetectAsync(CancellationToken cancellationToken = default) =>
+        GameInstallation.FindAsync(DayZPaths.CandidateInstallDirectories(), BattlEyeExecutable, ["-exe", "DayZ_x64.exe"], cancellationToken);
 }

@@ -35,7 +35,25 @@ public interface IGameLaunchAdapter
 public sealed record GameInstallation(
     string InstallPath,
     string ExecutablePath,
-    IReadOnlyList<string> LaunchPrefixArguments);
+    IReadOnlyList<string> LaunchPrefixArguments)
+{
+    /// <summary>The first candidate folder that holds the executable, or null.</summary>
+    public static Task<GameInstallation?> FindAsync(
+        IEnumerable<string> candidateDirectories,
+        string executable,
+        IReadOnlyList<string> launchPrefixArguments,
+        CancellationToken cancellationToken)
+    {
+        foreach (var directory in candidateDirectories)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var path = Path.Combine(directory, executable);
+            if (File.Exists(path))
+                return Task.FromResult<GameInstallation?>(new GameInstallation(directory, path, launchPrefixArguments));
+        }
+        return Task.FromResult<GameInstallation?>(null);
+    }
+}
 
 public interface IGameInstallDetector
 {
