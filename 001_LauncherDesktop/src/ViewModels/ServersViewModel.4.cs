@@ -245,7 +245,7 @@ public partial class ServersViewModel
         UpdateIntelligenceRange();
     }
 
-    private void ApplyServerIntelligence(ServerIntelligence intelligence)
+    private void ApplyServerIntelligence(ServerIntelligence? intelligence)
     {
         _serverIntelligence = intelligence;
         if (intelligence is null || intelligence.Last30Days.SampleCount == 0)
