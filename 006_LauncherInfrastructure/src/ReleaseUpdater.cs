@@ -15,7 +15,9 @@ public sealed class ReleaseUpdater(PlatformApiClient api, IDiagnosticLogger logg
         var current = LauncherVersion.Current;
         try
         {
-            var release = await api.GetLatestReleaseAsync(ct);
+            // A JSON null body means no release is published.
+            if (await api.GetLatestReleaseAsync(ct) is not { } release)
+                return new UpdateCheckResult(false, current, null, null, null, null);
             return new UpdateCheckResult(
                 LauncherVersion.IsNewer(release.Version, current),
                 current,
@@ -24,7 +26,7 @@ public sealed class ReleaseUpdater(PlatformApiClient api, IDiagnosticLogger logg
                 release.Sha256,
                 release.Notes);
         }
-        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException or NullReferenceException)
+        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException)
         {
             logger.Warn("Update check failed: " + ex.Message);
             return new UpdateCheckResult(false, current, null, null, null, null);
