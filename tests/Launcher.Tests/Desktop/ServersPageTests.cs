@@ -159,8 +159,9 @@ public sealed class ServersPageTests(PlatformStandIn platform)
         await servers.PrepareAndLaunchCommand.ExecuteAsync(null);
         Assert.Equal(("", "Starting DayZ…"), (servers.Error, servers.WorkshopStatus));
         Assert.Contains("Ready: Deer Isle", servers.WorkshopLog);
-        await Ui.Until(() => File.Exists(Path.Combine(home.Root, "game.log")));
-        Assert.Contains("-connect=127.0.0.2 -port=2402 -name=Survivor", File.ReadAllText(Path.Combine(home.Root, "game.log")));
+        var log = Path.Combine(home.Root, "game.log");
+        await Ui.Until(() => File.Exists(log) && File.ReadAllText(log).EndsWith('\n'));
+        Assert.Contains("-connect=127.0.0.2 -port=2402 -name=Survivor", File.ReadAllText(log));
         Assert.Equal(DeerIsle, (await new RecentServersStore().LoadAsync())[0]);
         Assert.Equal(["1559212036", "1602372402"], (await new ServerVisitSnapshotStore().GetAsync(DeerIsle))!.WorkshopModIds);
         Assert.Equal(2, (await new WorkshopUsageStore().LoadAsync()).Count(record => record.ServerName == "Deer Isle Survival"));
@@ -197,17 +198,18 @@ public sealed class ServersPageTests(PlatformStandIn platform)
         prompts[1].GetLogicalDescendants().OfType<TextBox>().Single().Text = "hunter2";
         Click(prompts[1], "Join");
         await joining;
-        await Ui.Until(() => File.Exists(Path.Combine(home.Root, "game.log")));
-        Assert.Contains("-connect=127.0.0.6 -port=2302 -password=hunter2", File.ReadAllText(Path.Combine(home.Root, "game.log")));
+        var log = Path.Combine(home.Root, "game.log");
+        await Ui.Until(() => File.Exists(log) && File.ReadAllText(log).EndsWith('\n'));
+        Assert.Contains("-connect=127.0.0.6 -port=2302 -password=hunter2", File.ReadAllText(log));
         Assert.False(Arma3LocalLaunchSecrets.TryGetServerPassword("a3-tanoa-private", out _));
 
         // A deep link to a server the list does not show opens it and starts the join.
         servers.SelectedGame = "DayZ";
-        File.Delete(Path.Combine(home.Root, "game.log"));
+        File.Delete(log);
         await servers.OpenDeepLinkAsync("dayzplatform://server/a3-malden-vanilla");
         Assert.Equal(("a3-malden-vanilla", "Starting Arma 3…"), (servers.SelectedServer!.Id, servers.WorkshopStatus));
-        await Ui.Until(() => File.Exists(Path.Combine(home.Root, "game.log")));
-        Assert.Contains("-connect=127.0.0.7", File.ReadAllText(Path.Combine(home.Root, "game.log")));
+        await Ui.Until(() => File.Exists(log) && File.ReadAllText(log).EndsWith('\n'));
+        Assert.Contains("-connect=127.0.0.7", File.ReadAllText(log));
         window.Close();
         servers.Dispose();
     });

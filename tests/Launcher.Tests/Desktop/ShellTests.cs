@@ -50,8 +50,9 @@ public sealed class ShellTests(PlatformStandIn platform)
             await Ui.Until(() => shell.UpdateAvailable);
             Assert.Equal($"Update 99.0.0 available (you have {LauncherVersion.Current}).", shell.UpdateBanner);
             await shell.ApplyUpdateCommand.ExecuteAsync(null);
-            await Ui.Until(() => File.Exists(Path.Combine(home.Root, "xdg-open.log")));
-            Assert.EndsWith("/downloads/launcher-99.0.0.zip", File.ReadAllText(Path.Combine(home.Root, "xdg-open.log")).Trim());
+            var opened = Path.Combine(home.Root, "xdg-open.log");
+            await Ui.Until(() => File.Exists(opened) && File.ReadAllText(opened).EndsWith('\n'));
+            Assert.EndsWith("/downloads/launcher-99.0.0.zip", File.ReadAllText(opened).Trim());
             shell.DismissUpdateCommand.Execute(null);
             Assert.False(shell.UpdateAvailable);
         }
