@@ -1461,8 +1461,9 @@ public sealed partial class CompactServerCatalogue
                 if (length > int.MaxValue - _used)
                     throw new InvalidDataException("Packed string pool is too large.");
                 EnsureBlobCapacity(_used + length);
-                // A stream that ends early returns fewer bytes than requested.
-                if (reader.Read(_blob.AsSpan(_used, length)) != length)
+                // A stream may return fewer bytes per read, so reading goes on until length bytes
+                // or the stream's end; only a stream that ends early gives fewer.
+                if (reader.BaseStream.ReadAtLeast(_blob.AsSpan(_used, length), length, throwOnEndOfStream: false) != length)
                     throw new EndOfStreamException("Packed name bytes truncated.");
                 _offsets.Add(_used);
                 _lengths.Add(length);

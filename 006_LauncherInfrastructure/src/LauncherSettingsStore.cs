@@ -64,7 +64,7 @@ public sealed class LauncherSettingsStore
             _current = loaded ?? new LauncherSettings();
             return _current;
         }
-        catch
+        catch (JsonException)
         {
             _current = new LauncherSettings();
             return _current;
@@ -86,8 +86,7 @@ public sealed class LauncherSettingsStore
             await stream.FlushAsync(ct);
         }
 
-        File.Copy(tmp, _path, overwrite: true);
-        File.Delete(tmp);
+        File.Move(tmp, _path, overwrite: true);
         _current = settings;
         Changed?.Invoke();
     }

@@ -84,9 +84,10 @@ public sealed class SafeProcessLauncher : IProcessLauncher
 
     private static string RedactSensitiveArgument(string argument)
     {
-        // The prefix match ignores case, so "-Password=abc" is also logged as
-        // -password=<redacted>; every other argument is logged unchanged.
-        if (argument.StartsWith("-password=", StringComparison.OrdinalIgnoreCase))
+        // The prefix match ignores case and the double quotes that the launch unwraps, so
+        // "-Password=abc" and "\"-password=abc\"" are also logged as -password=<redacted>; every
+        // other argument is logged unchanged.
+        if (argument.Trim('"').StartsWith("-password=", StringComparison.OrdinalIgnoreCase))
         {
             return "-password=<redacted>";
         }

@@ -131,8 +131,8 @@ public sealed class ServerCatalogueCache
             return imported;
         }
 
-        // Only the first legacy path that exists is imported and deleted here; any others stay
-        // until CleanupLeftoverFiles runs with a binary cache present.
+        // Only the first legacy path that exists is imported here, and deleted once it is rewritten
+        // as binary; any others stay until CleanupLeftoverFiles runs with a binary cache present.
         foreach (var legacy in UniqueLegacyPaths())
         {
             if (!File.Exists(legacy))
@@ -145,9 +145,11 @@ public sealed class ServerCatalogueCache
             imported = legacy.EndsWith(".dzc", StringComparison.OrdinalIgnoreCase)
                 ? await LoadBinaryAsync(legacy, ct)
                 : await LoadFromFileAsync(legacy, ct);
-            await TryMigrateAsync(imported.Catalogue, ct);
-            TryDelete(legacy);
-            TryDelete(legacy + ".tmp");
+            if (await TryMigrateAsync(imported.Catalogue, ct))
+            {
+                TryDelete(legacy);
+                TryDelete(legacy + ".tmp");
+            }
             return imported;
         }
 
@@ -268,17 +270,19 @@ public sealed class ServerCatalogueCache
         return (basePath + ".dzc", basePath + ".json.gz", basePath + ".json");
     }
 
-    private async Task TryMigrateAsync(CompactServerCatalogue catalogue, CancellationToken ct)
+    private async Task<bool> TryMigrateAsync(CompactServerCatalogue catalogue, CancellationToken ct)
     {
         // Every exception is swallowed, including cancellation, so LoadCompactAsync still returns
-        // the imported snapshot.
+        // the imported snapshot; the result tells whether the binary cache was written.
         try
         {
             await SaveAsync(catalogue, ct);
+            return true;
         }
         catch
         {
             // A loaded snapshot is still usable if binary migration fails.
+            return false;
         }
     }
 

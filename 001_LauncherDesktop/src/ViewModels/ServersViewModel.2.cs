@@ -421,7 +421,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         _searchCts?.Dispose();
         _searchCts = new CancellationTokenSource();
         var ct = _searchCts.Token;
-        var generation = Interlocked.Increment(ref _loadGeneration);
+        var generation = _loadGeneration;
         try
         {
             await Task.Delay(160, ct);

@@ -229,6 +229,9 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         _searchCts?.Dispose();
         _pingCts?.Cancel();
         _pingCts?.Dispose();
+        CancelSelectionExperience();
+        _serverIntelligenceCts?.Cancel();
+        _serverIntelligenceCts?.Dispose();
         SettingsStore.Changed -= OnSettingsChanged;
         if (_discord is not null)
             _discord.JoinRequested -= OnDiscordJoinRequested;

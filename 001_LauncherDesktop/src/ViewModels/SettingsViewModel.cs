@@ -108,6 +108,10 @@ public partial class SettingsViewModel : ViewModelBase
             HasUnsavedChanges = false;
             StatusMessage = "";
         }
+        catch (Exception ex)
+        {
+            ErrorMessage = ex.Message;
+        }
         finally
         {
             _loadingSettings = false;

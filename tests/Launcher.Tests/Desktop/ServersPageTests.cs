@@ -66,6 +66,14 @@ public sealed class ServersPageTests(PlatformStandIn platform)
         servers.ClearFiltersCommand.Execute(null);
         Assert.Equal((0, 5), (servers.ActiveFilterCount, servers.Servers.Count));
 
+        // Typing while the catalogue syncs keeps the synced catalogue and ends the loading.
+        var syncing = servers.RefreshCommand.ExecuteAsync(null);
+        servers.Search = "livonia";
+        await syncing;
+        Assert.False(servers.IsLoading);
+        Assert.StartsWith("8 servers · cached for offline search · showing 1", servers.Status);
+        servers.Search = "";
+
         servers.SelectedSort = "Name";
         Assert.Equal("Chernarus Vanilla | EU #1", servers.Servers[0].Name);
         servers.VerifiedOnly = true;

@@ -120,6 +120,11 @@ public sealed class LaunchFlowTests(PlatformStandIn platform) : IDisposable
         Assert.Contains("arma3launcher.exe -noLauncher -useBE -connect=127.0.0.6 -port=2302 -password=hunter2", File.ReadAllText(Path.Combine(_home.Root, "game.log")));
         Assert.Contains("-password=<redacted>", File.ReadAllText(LogPath));
         Assert.DoesNotContain("hunter2", File.ReadAllText(LogPath));
+
+        // A password argument in double quotes, which the launcher unwraps, is masked as well.
+        await new SafeProcessLauncher(new FileDiagnosticLogger(LogPath)).LaunchAsync(
+            new StructuredLaunchConfiguration(null, null, ["\"-password=hunter3\""], "127.0.0.6:2302"), allowRealLaunch: false);
+        Assert.DoesNotContain("hunter3", File.ReadAllText(LogPath));
     }
 
     [Fact]
