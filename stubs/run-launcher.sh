@@ -13,4 +13,4 @@ platform=$!
 sleep infinity | dotnet stubs/DiscordClient/bin/Debug/net10.0/DiscordClientStandIn.dll &
 discord=$!
 trap 'kill $platform $discord 2>/dev/null' EXIT
-xvfb-run -n "${XVFB_DISPLAY:-99}" -s "-screen 0 1400x900x24" 001_LauncherDesktop/bin/Debug/net10.0/Launcher.Desktop "$@"
+xvfb-run -n "${XVFB_DISPLAY:-99}" -s "-screen 0 1400x900x24" src/Launcher.Desktop/bin/Debug/net10.0/Launcher.Desktop "$@"
