@@ -1,8 +1,7 @@
 namespace Launcher.Core.Models;
 
 /// <summary>
-/// The state of one readiness check. The second names are the ones the check rows read; each
-/// stands for the same value as the first.
+/// The state of one readiness check.
 /// </summary>
 public enum PreflightCheckState
 {
@@ -10,9 +9,6 @@ public enum PreflightCheckState
     Warning,
     Block,
     Unknown,
-    Ready = Pass,
-    AutoFixable = Warning,
-    Blocked = Block,
 }
 
 public sealed record PreflightCheck(string Key, string Label, PreflightCheckState State, string Detail);

@@ -1,8 +1,7 @@
 namespace Launcher.Core.Models;
 
 /// <summary>
-/// Where a required mod stands on this PC. The second names are the ones the readiness view
-/// reads; each stands for the same value as the first.
+/// Where a required mod stands on this PC.
 /// </summary>
 public enum WorkshopModPlanState
 {
@@ -12,10 +11,6 @@ public enum WorkshopModPlanState
     Invalid,
     /// <summary>Listed by the server but needed only by clients that choose it.</summary>
     ClientOnly,
-    Current = Ready,
-    DownloadRequired = Missing,
-    UpdateRequired = Outdated,
-    Unsupported = Invalid,
 }
 
 public sealed record WorkshopModPlanItem(
@@ -81,10 +76,7 @@ public sealed record WorkshopCleanupResult(
     string WorkshopId,
     bool UnsubscribeApplied,
     bool DeletedFromDisk,
-    string Message)
-{
-    public bool Deleted => DeletedFromDisk;
-}
+    string Message);
 
 /// <summary>
 /// Which mods a join used, on which server and when; the Mods page reads names and last use.

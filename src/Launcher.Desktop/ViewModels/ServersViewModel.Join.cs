@@ -88,7 +88,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         if (preflight is not null && !preflight.CanPrepareAndLaunch)
         {
             Error = preflight.Checks
-                .FirstOrDefault(check => check.State == PreflightCheckState.Blocked)?
+                .FirstOrDefault(check => check.State == PreflightCheckState.Block)?
                 .Detail ?? "Resolve the readiness issues before joining.";
             Status = "Server is not ready to join";
             return;
@@ -119,7 +119,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
 
         var server = selectedServer.Server;
         var participants = _currentPreflight?.WorkshopPlan.Items
-            .Where(item => item.State != WorkshopModPlanState.Unsupported)
+            .Where(item => item.State != WorkshopModPlanState.Invalid)
             .Select(item => item.WorkshopId)
             .Where(id => !string.IsNullOrWhiteSpace(id) && id != "0")
             .Distinct(StringComparer.Ordinal)
@@ -170,17 +170,17 @@ public sealed class PreflightCheckRowViewModel
 
     public string Glyph => State switch
     {
-        PreflightCheckState.Ready => "✓",
-        PreflightCheckState.AutoFixable => "↓",
-        PreflightCheckState.Blocked => "!",
+        PreflightCheckState.Pass => "✓",
+        PreflightCheckState.Warning => "↓",
+        PreflightCheckState.Block => "!",
         _ => "?"
     };
 
     public string Status => State switch
     {
-        PreflightCheckState.Ready => "Ready",
-        PreflightCheckState.AutoFixable => "Prepare",
-        PreflightCheckState.Blocked => "Blocked",
+        PreflightCheckState.Pass => "Ready",
+        PreflightCheckState.Warning => "Prepare",
+        PreflightCheckState.Block => "Blocked",
         _ => "Unknown"
     };
 }
@@ -203,16 +203,16 @@ public sealed class WorkshopPlanRowViewModel
     public string Status => State switch
     {
         WorkshopModPlanState.Ready => "Ready",
-        WorkshopModPlanState.DownloadRequired => "Download",
-        WorkshopModPlanState.UpdateRequired => "Update",
+        WorkshopModPlanState.Missing => "Download",
+        WorkshopModPlanState.Outdated => "Update",
         _ => "Unsupported"
     };
 
     public string Glyph => State switch
     {
         WorkshopModPlanState.Ready => "✓",
-        WorkshopModPlanState.DownloadRequired => "+",
-        WorkshopModPlanState.UpdateRequired => "↻",
+        WorkshopModPlanState.Missing => "+",
+        WorkshopModPlanState.Outdated => "↻",
         _ => "!"
     };
 }

@@ -654,7 +654,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             : "Download size is not available from Steam yet";
 
         var ordered = plan.Items
-            .OrderBy(item => item.State == WorkshopModPlanState.Current ? 1 : 0)
+            .OrderBy(item => item.State == WorkshopModPlanState.Ready ? 1 : 0)
             .ThenBy(item => item.LoadOrder)
             .ToList();
 

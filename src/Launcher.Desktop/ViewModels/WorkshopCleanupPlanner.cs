@@ -46,5 +46,5 @@ public static class WorkshopCleanupPlanner
     /// failures let it continue.
     /// </summary>
     public static bool ShouldAbortAfterFailure(WorkshopCleanupResult result)
-        => !result.Deleted && result.Message.Contains("Refusing", StringComparison.OrdinalIgnoreCase);
+        => !result.DeletedFromDisk && result.Message.Contains("Refusing", StringComparison.OrdinalIgnoreCase);
 }

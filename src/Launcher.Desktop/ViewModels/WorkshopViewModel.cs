@@ -127,7 +127,7 @@ public sealed partial class WorkshopViewModel : ViewModelBase, IDisposable
                 CleanupLog.Add($"{target.Name}: {unsubscribed.Message}");
                 var result = await _workshop.DeleteInstalledModAsync(target.Mod.WorkshopId, confirmed: true);
                 CleanupLog.Add($"{target.Name}: {result.Message}");
-                if (result.Deleted)
+                if (result.DeletedFromDisk)
                     deleted++;
                 else if (WorkshopCleanupPlanner.ShouldAbortAfterFailure(result))
                     break;

@@ -117,9 +117,9 @@ public sealed class WorkshopContentServiceTests : IDisposable
         Assert.False((await service.GetInstalledModsAsync()).Single().IsSubscribed);
 
         var refused = await service.DeleteInstalledModAsync("55", confirmed: false);
-        Assert.False(refused.Deleted);
+        Assert.False(refused.DeletedFromDisk);
         Assert.True(Directory.Exists(folder));
-        Assert.True((await service.DeleteInstalledModAsync("55", confirmed: true)).Deleted);
+        Assert.True((await service.DeleteInstalledModAsync("55", confirmed: true)).DeletedFromDisk);
         Assert.False(Directory.Exists(folder));
         Assert.Contains("not found", (await service.DeleteInstalledModAsync("../55", confirmed: true)).Message);
 
