@@ -354,7 +354,7 @@ public sealed partial class PlatformApiClient
         // Null or empty results return a shared empty array; a mod's null dependency list is
         // mapped to an empty one.
         if (list is null || list.Count == 0) return Array.Empty<ModReference>();
-        return list.Select(x => new ModReference(x.Provider, x.ExternalId, x.Name, x.Required, x.LoadOrder, x.Dependencies ?? [])).ToList();
+        return list.Select(mod => new ModReference(mod.Provider, mod.ExternalId, mod.Name, mod.Required, mod.LoadOrder, mod.Dependencies ?? [])).ToList();
     }
 
     public async Task<ServerHistory?> GetServerHistoryAsync(
@@ -424,13 +424,13 @@ public sealed partial class PlatformApiClient
     {
         // The refresh endpoint takes no payload, so an empty body is posted.
         using var emptyBody = new ByteArrayContent(Array.Empty<byte>());
-        using var res = await _http.PostAsync(
+        using var response = await _http.PostAsync(
             Absolute($"v1/servers/{Uri.EscapeDataString(id)}/refresh"),
             emptyBody,
             ct);
         // A failed refresh throws here, before any body is read.
-        res.EnsureSuccessStatusCode();
-        var dto = await res.Content.ReadFromJsonAsync(PlatformApiJsonContext.Default.ServerRefreshDto, ct);
+        response.EnsureSuccessStatusCode();
+        var dto = await response.Content.ReadFromJsonAsync(PlatformApiJsonContext.Default.ServerRefreshDto, ct);
         // A successful response without a server object yields null, and the other refresh fields
         // are dropped.
         if (dto?.Server == null) return null;
@@ -452,10 +452,10 @@ public sealed partial class PlatformApiClient
             new AnalyticsEventRequestDto("launcher_install", null, null, null, launcherVariant, launcherVersion, launcherOs),
             PlatformApiJsonContext.Default.AnalyticsEventRequestDto);
         using var content = new StringContent(payload, Encoding.UTF8, "application/json");
-        using var res = await _http.PostAsync(Absolute("v1/analytics/events"), content, ct);
+        using var response = await _http.PostAsync(Absolute("v1/analytics/events"), content, ct);
         // An HTTP error status is returned as false instead of throwing, though connection
         // failures still throw.
-        return res.IsSuccessStatusCode;
+        return response.IsSuccessStatusCode;
     }
 
     // ---- Helpers -----------------------------------------------------------
@@ -476,21 +476,21 @@ public sealed partial class PlatformApiClient
     /// Tags are never read from the DTO; every summary gets the None value, and a missing endpoint
     /// stays null.
     /// </summary>
-    private static ServerSummary Map(ServerDto s) => new(
-        s.Id,
-        s.Name,
-        s.State,
-        s.Region,
-        s.Map,
-        s.Players,
-        s.MaxPlayers,
-        s.Endpoint is null ? null : new ServerEndpoint(s.Endpoint.Host, s.Endpoint.GamePort, s.Endpoint.QueryPort),
-        s.Verified,
-        s.Modded,
-        s.ModCount,
-        s.GameId,
+    private static ServerSummary Map(ServerDto server) => new(
+        server.Id,
+        server.Name,
+        server.State,
+        server.Region,
+        server.Map,
+        server.Players,
+        server.MaxPlayers,
+        server.Endpoint is null ? null : new ServerEndpoint(server.Endpoint.Host, server.Endpoint.GamePort, server.Endpoint.QueryPort),
+        server.Verified,
+        server.Modded,
+        server.ModCount,
+        server.GameId,
         DayZServerTags.None,
-        s.QueuedPlayers);
+        server.QueuedPlayers);
 
     /// <summary>
     /// Copies each history sample's time, player counts and online flag unchanged.
@@ -534,21 +534,21 @@ public sealed partial class PlatformApiClient
     /// Mods are mapped the same way as in GetServerModsAsync, a null allowlisted-flag list
     /// becomes empty, and the signature is carried for the verifier.
     /// </summary>
-    private static LaunchManifest Map(LaunchManifestDto m) => new(
-        m.Version,
-        m.Id,
-        m.ServerId,
-        m.GameId,
-        m.IssuedAt,
-        m.ExpiresAt,
+    private static LaunchManifest Map(LaunchManifestDto manifest) => new(
+        manifest.Version,
+        manifest.Id,
+        manifest.ServerId,
+        manifest.GameId,
+        manifest.IssuedAt,
+        manifest.ExpiresAt,
         new StructuredLaunchFields(
-            Address: m.Fields.Address,
-            Port: m.Fields.Port,
-            PasswordRequired: m.Fields.PasswordRequired,
-            Mods: m.Fields.Mods.Select(x => new ModReference(x.Provider, x.ExternalId, x.Name, x.Required, x.LoadOrder, x.Dependencies ?? [])).ToList(),
-            ConnectProfile: m.Fields.ConnectProfile,
-            ExtraAllowlistedFlags: m.Fields.ExtraAllowlistedFlags ?? []),
-        m.Signature is null ? null : new LaunchManifestSignature(m.Signature.KeyId, m.Signature.Value));
+            Address: manifest.Fields.Address,
+            Port: manifest.Fields.Port,
+            PasswordRequired: manifest.Fields.PasswordRequired,
+            Mods: manifest.Fields.Mods.Select(mod => new ModReference(mod.Provider, mod.ExternalId, mod.Name, mod.Required, mod.LoadOrder, mod.Dependencies ?? [])).ToList(),
+            ConnectProfile: manifest.Fields.ConnectProfile,
+            ExtraAllowlistedFlags: manifest.Fields.ExtraAllowlistedFlags ?? []),
+        manifest.Signature is null ? null : new LaunchManifestSignature(manifest.Signature.KeyId, manifest.Signature.Value));
 }
 
 /// <summary>

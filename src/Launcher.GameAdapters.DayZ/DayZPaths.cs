@@ -43,7 +43,7 @@ public static class DayZPaths
     public static IEnumerable<string> WorkshopContentRoots()
     {
         foreach (var library in SteamLibraryFolders())
-            yield return Path.Combine(library, "steamapps", "workshop", "content", "221100");
+            yield return Path.Combine(library, "steamapps", "workshop", "content", DayZSteamworksSession.AppIdValue.ToString());
     }
 
     public static long? GetWorkshopAvailableDiskBytes()
@@ -79,9 +79,9 @@ public static class DayZPaths
             {
                 // The install dir is <library>\steamapps\common\DayZ, so Parent.Parent is
                 // steamapps and the result is <library>\steamapps\workshop\content\221100.
-                var steamRoot = Directory.GetParent(installDir)?.Parent;
-                if (steamRoot is not null)
-                    return Path.Combine(steamRoot.FullName, "workshop", "content", "221100");
+                var steamapps = Directory.GetParent(installDir)?.Parent;
+                if (steamapps is not null)
+                    return Path.Combine(steamapps.FullName, "workshop", "content", DayZSteamworksSession.AppIdValue.ToString());
             }
             catch (Exception)
             {

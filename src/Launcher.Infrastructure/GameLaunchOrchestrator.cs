@@ -55,9 +55,9 @@ public sealed class GameLaunchOrchestrator
         // ToDictionary throws ArgumentException on duplicate keys, so two adapters whose game ids
         // differ only in case, such as "DayZ" and "dayz", make construction fail.
         _adapters = adapters.ToDictionary(adapter => adapter.GameId, StringComparer.OrdinalIgnoreCase);
-        _workshop = (workshopServices ?? []).ToDictionary(s => s.GameId, StringComparer.OrdinalIgnoreCase);
+        _workshop = (workshopServices ?? []).ToDictionary(service => service.GameId, StringComparer.OrdinalIgnoreCase);
         _installDetectors = (installDetectors ?? []).ToDictionary(
-            d => d.GameId,
+            detector => detector.GameId,
             StringComparer.OrdinalIgnoreCase);
         _processLauncher = processLauncher;
         _logger = logger;
@@ -222,7 +222,7 @@ public sealed class GameLaunchOrchestrator
             {
                 // The detector's prefix arguments are placed before the adapter's arguments. When
                 // there is no prefix, the adapter's list is kept as it is.
-                var prefix = install.LaunchPrefixArguments is { Count: > 0 }
+                var arguments = install.LaunchPrefixArguments is { Count: > 0 }
                     ? install.LaunchPrefixArguments.Concat(plan.Arguments).ToList()
                     : plan.Arguments;
 
@@ -233,7 +233,7 @@ public sealed class GameLaunchOrchestrator
                 {
                     ExecutableHint = install.ExecutablePath,
                     WorkingDirectoryHint = install.InstallPath,
-                    Arguments = prefix,
+                    Arguments = arguments,
                 };
             }
             else if (allowRealLaunch)
@@ -254,7 +254,7 @@ public sealed class GameLaunchOrchestrator
             // This check runs after the prefix arguments are merged, so a "-name=" argument from
             // either the detector or the adapter counts. The match is case-sensitive, and preview
             // launches skip the check.
-            var hasName = plan.Arguments.Any(a => a.StartsWith("-name=", StringComparison.Ordinal));
+            var hasName = plan.Arguments.Any(argument => argument.StartsWith("-name=", StringComparison.Ordinal));
             if (!hasName)
             {
                 throw new InvalidOperationException(

@@ -23,7 +23,7 @@ public static class HostPingClient
             using var ping = new Ping();
             // The registration is declared after the Ping, so it is disposed first, and the
             // callback cannot run against a disposed Ping.
-            using var reg = cancellationToken.Register(() =>
+            using var registration = cancellationToken.Register(() =>
             {
                 // SendPingAsync is not given the token here; cancel the
                 // in-flight request instead.

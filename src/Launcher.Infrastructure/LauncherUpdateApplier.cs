@@ -49,10 +49,10 @@ public sealed class LauncherUpdateApplier
                              ?? throw new InvalidOperationException(
                                  $"Could not find a TALDANO launcher executable in {installDir}");
 
-        var ver = update.LatestVersion;
-        if (ver.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || ver.Contains('%') || ver.Trim('.').Length == 0)
+        var version = update.LatestVersion;
+        if (version.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || version.Contains('%') || version.Trim('.').Length == 0)
             throw new InvalidOperationException("Invalid version in update metadata.");
-        var workRoot = Path.Combine(UpdatesRoot, ver);
+        var workRoot = Path.Combine(UpdatesRoot, version);
         var zipPath = Path.Combine(workRoot, "update.zip");
         var stageDir = Path.Combine(workRoot, "stage");
 
@@ -61,7 +61,7 @@ public sealed class LauncherUpdateApplier
             Directory.Delete(stageDir, recursive: true);
         Directory.CreateDirectory(stageDir);
 
-        _logger.Info($"Downloading update {ver} from {update.DownloadUrl}");
+        _logger.Info($"Downloading update {version} from {update.DownloadUrl}");
         progress?.Report(0.02);
 
         await DownloadAsync(update.DownloadUrl, zipPath, progress, cancellationToken);
@@ -94,7 +94,7 @@ public sealed class LauncherUpdateApplier
             BuildApplyScript(pid, stageDir, installDir, stagedExe, workRoot),
             cancellationToken);
 
-        var psi = new ProcessStartInfo
+        var startInfo = new ProcessStartInfo
         {
             FileName = "cmd.exe",
             Arguments = $"/c \"\"{scriptPath}\"\"",
@@ -103,7 +103,7 @@ public sealed class LauncherUpdateApplier
             CreateNoWindow = true,
             WindowStyle = ProcessWindowStyle.Hidden
         };
-        Process.Start(psi);
+        Process.Start(startInfo);
         _logger.Info($"Update staged; apply script started (pid wait {pid})");
         progress?.Report(1.0);
     }

@@ -17,8 +17,8 @@ public static class LauncherVersion
                 return plus > 0 ? informational[..plus] : informational;
             }
 
-            var v = assembly.GetName().Version;
-            return v?.ToString(3) ?? "0.0.0";
+            var version = assembly.GetName().Version;
+            return version?.ToString(3) ?? "0.0.0";
         }
     }
 
@@ -28,13 +28,13 @@ public static class LauncherVersion
         if (string.IsNullOrWhiteSpace(latest) || string.IsNullOrWhiteSpace(current))
             return false;
 
-        if (!TryParse(latest, out var a) || !TryParse(current, out var b))
+        if (!TryParse(latest, out var latestVersion) || !TryParse(current, out var currentVersion))
         {
             return !string.Equals(latest.Trim(), current.Trim(), StringComparison.OrdinalIgnoreCase)
                    && string.Compare(latest.Trim(), current.Trim(), StringComparison.OrdinalIgnoreCase) > 0;
         }
 
-        return a > b;
+        return latestVersion > currentVersion;
     }
 
     private static bool TryParse(string raw, out Version version)

@@ -1270,7 +1270,7 @@ public sealed partial class CompactServerCatalogue
         /// Freezes the dictionary into sorted arrays and discards it; later calls do nothing
         /// because _mutable is already null.
         /// </summary>
-        public void Compact(int droppedBeyondRequired)
+        public void Compact(int capacity)
         {
             if (_mutable is null)
                 return;
@@ -1416,10 +1416,10 @@ public sealed partial class CompactServerCatalogue
             // 1,000 used bytes that means a blob longer than 1,256.
             if (_blob.Length > _used + Math.Max(256, _used / 4))
             {
-                var right = new byte[Math.Max(_used, 0)];
+                var trimmed = new byte[Math.Max(_used, 0)];
                 if (_used > 0)
-                    Buffer.BlockCopy(_blob, 0, right, 0, _used);
-                _blob = right;
+                    Buffer.BlockCopy(_blob, 0, trimmed, 0, _used);
+                _blob = trimmed;
             }
         }
 
@@ -1550,9 +1550,9 @@ public sealed partial class CompactServerCatalogue
                 return;
             if (count > _chain.Length)
             {
-                var right = CreateChain(Math.Max(count, _chain.Length * 2));
-                Array.Copy(_chain, right, _chain.Length);
-                _chain = right;
+                var grownChain = CreateChain(Math.Max(count, _chain.Length * 2));
+                Array.Copy(_chain, grownChain, _chain.Length);
+                _chain = grownChain;
             }
             if (count <= _buckets.Length)
                 return;
@@ -1577,9 +1577,9 @@ public sealed partial class CompactServerCatalogue
                 return;
             // Doubles the blob, or grows straight to the required size when that is larger, so
             // appends stay amortized linear.
-            var right = new byte[Math.Max(required, _blob.Length * 2)];
-            Buffer.BlockCopy(_blob, 0, right, 0, _used);
-            _blob = right;
+            var grown = new byte[Math.Max(required, _blob.Length * 2)];
+            Buffer.BlockCopy(_blob, 0, grown, 0, _used);
+            _blob = grown;
         }
 
         /// <summary>

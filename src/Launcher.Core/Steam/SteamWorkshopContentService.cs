@@ -301,7 +301,7 @@ public class SteamWorkshopContentService : IWorkshopContentService, IDisposable
 
                 var progressValue = basePercent;
                 var ok = false;
-                string? err = null;
+                string? error = null;
                 // The exception is caught and kept as a message because an iterator cannot yield
                 // inside a catch block. The failure report is yielded afterwards.
                 try
@@ -313,12 +313,12 @@ public class SteamWorkshopContentService : IWorkshopContentService, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    err = ex.Message;
+                    error = ex.Message;
                 }
 
                 if (!ok)
                 {
-                    yield return new WorkshopDownloadProgress(mod.ExternalId, "failed", progressValue, err ?? $"Steam could not prepare {mod.Name}");
+                    yield return new WorkshopDownloadProgress(mod.ExternalId, "failed", progressValue, error ?? $"Steam could not prepare {mod.Name}");
                     yield break;
                 }
 
@@ -434,7 +434,7 @@ public class SteamWorkshopContentService : IWorkshopContentService, IDisposable
     {
         try
         {
-            var psi = new ProcessStartInfo
+            var startInfo = new ProcessStartInfo
             {
                 FileName = _steamCmdPath,
                 RedirectStandardOutput = true,
@@ -442,15 +442,15 @@ public class SteamWorkshopContentService : IWorkshopContentService, IDisposable
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
-            psi.ArgumentList.Add("+login");
-            psi.ArgumentList.Add("anonymous");
-            psi.ArgumentList.Add("+workshop_download_item");
-            psi.ArgumentList.Add(_appId.ToString());
-            psi.ArgumentList.Add(workshopId);
-            psi.ArgumentList.Add("validate");
-            psi.ArgumentList.Add("+quit");
+            startInfo.ArgumentList.Add("+login");
+            startInfo.ArgumentList.Add("anonymous");
+            startInfo.ArgumentList.Add("+workshop_download_item");
+            startInfo.ArgumentList.Add(_appId.ToString());
+            startInfo.ArgumentList.Add(workshopId);
+            startInfo.ArgumentList.Add("validate");
+            startInfo.ArgumentList.Add("+quit");
 
-            using var process = Process.Start(psi);
+            using var process = Process.Start(startInfo);
             if (process is null)
                 return false;
             // Cancelling stops the wait, and the catch then reports failure. The started process
@@ -503,8 +503,8 @@ public class SteamWorkshopContentService : IWorkshopContentService, IDisposable
 
     private static string ResolveName(string workshopId, IReadOnlyDictionary<string, string>? nameHints)
     {
-        return nameHints != null && nameHints.TryGetValue(workshopId, out var n) && !string.IsNullOrWhiteSpace(n)
-            ? n
+        return nameHints != null && nameHints.TryGetValue(workshopId, out var name) && !string.IsNullOrWhiteSpace(name)
+            ? name
             : workshopId;
     }
 

@@ -118,7 +118,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         }
 
         var server = selectedServer.Server;
-        var participants = _currentPreflight?.WorkshopPlan.Items
+        var workshopModIds = _currentPreflight?.WorkshopPlan.Items
             .Where(item => item.State != WorkshopModPlanState.Invalid)
             .Select(item => item.WorkshopId)
             .Where(id => !string.IsNullOrWhiteSpace(id) && id != "0")
@@ -145,7 +145,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
                     server.Name,
                     server.Map,
                     server.MaxPlayers,
-                    participants,
+                    workshopModIds,
                     DateTimeOffset.UtcNow));
         }
         catch (Exception exception)

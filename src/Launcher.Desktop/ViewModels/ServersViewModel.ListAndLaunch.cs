@@ -2,6 +2,8 @@ using System.Collections.ObjectModel;
 using System.Collections.Concurrent;
 using System.Runtime;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -27,8 +29,8 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             {
                 using var initCts = CancellationTokenSource.CreateLinkedTokenSource(shutdownToken);
                 initCts.CancelAfter(TimeSpan.FromSeconds(10));
-                var cfg = await _api.GetConfigAsync(initCts.Token);
-                var discord = cfg?.Discord;
+                var config = await _api.GetConfigAsync(initCts.Token);
+                var discord = config?.Discord;
                 if (discord is null || !discord.Enabled)
                 {
                     return;
@@ -87,16 +89,16 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
     {
         Dispatcher.UIThread.Post(() =>
         {
-            if (global::Avalonia.Application.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime clt
-                && clt.MainWindow is { } mw)
+            if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop
+                && desktop.MainWindow is { } window)
             {
-                if (mw.WindowState == Avalonia.Controls.WindowState.Minimized)
+                if (window.WindowState == WindowState.Minimized)
                 {
-                    mw.WindowState = Avalonia.Controls.WindowState.Normal;
+                    window.WindowState = WindowState.Normal;
                 }
 
-                mw.Show();
-                mw.Activate();
+                window.Show();
+                window.Activate();
             }
 
             OpenDeepLinkAsync($"dayzplatform://server/{serverId}");
@@ -313,9 +315,9 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
     {
         var selectedId = SelectedServer?.Id;
         Servers.Clear();
-        foreach (var s in items)
+        foreach (var server in items)
         {
-            Servers.Add(new ServerRowViewModel(s, _favoriteIds.Contains(s.Id)));
+            Servers.Add(new ServerRowViewModel(server, _favoriteIds.Contains(server.Id)));
         }
 
         IsEmpty = Servers.Count == 0;
@@ -743,9 +745,9 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
 
             var progress = new Progress<WorkshopDownloadProgress>(p =>
             {
-                if (p.Percent is { } pct)
+                if (p.Percent is { } percent)
                 {
-                    WorkshopPercent = pct;
+                    WorkshopPercent = percent;
                 }
 
                 WorkshopStatus = p.Message;

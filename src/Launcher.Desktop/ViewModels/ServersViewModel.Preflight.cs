@@ -23,11 +23,11 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
 
         if (!_favoriteIds.Add(id)) _favoriteIds.Remove(id);
         await _favorites.SaveAsync(_favoriteIds);
-        var fav = _favoriteIds.Contains(id);
-        SelectedServer.IsFavorite = fav;
-        FavoriteButtonLabel = fav ? "Unfavorite" : "Favorite";
+        var isFavorite = _favoriteIds.Contains(id);
+        SelectedServer.IsFavorite = isFavorite;
+        FavoriteButtonLabel = isFavorite ? "Unfavorite" : "Favorite";
         ApplyLocalFilter();
-        Status = fav ? $"Favorited “{name}”" : $"Removed “{name}” from favorites";
+        Status = isFavorite ? $"Favorited “{name}”" : $"Removed “{name}” from favorites";
     }
 
     /// <summary>Re-checks whether the detected DayZ install is current enough to join the selected server.</summary>
