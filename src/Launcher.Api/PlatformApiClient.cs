@@ -38,7 +38,7 @@ public sealed partial class PlatformApiClient
     private static readonly TimeSpan ConfigMaxAge = TimeSpan.FromSeconds(60);
 
     private readonly HttpClient _http;
-    private readonly Uri _backupCatalogueUri;
+    private readonly Uri? _backupCatalogueUri;
     private string _baseUrl;
     /// <summary>
     /// These four snapshot fields are set together only after a snapshot has been fully parsed, and
@@ -63,7 +63,7 @@ public sealed partial class PlatformApiClient
         // slash.
         _baseUrl = NormalizeBaseUrl(baseUrl);
         _backupCatalogueUri = string.IsNullOrWhiteSpace(backupCatalogueUrl)
-            ? null!
+            ? null
             : new Uri(backupCatalogueUrl, UriKind.Absolute);
     }
 

@@ -3,6 +3,7 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Logging;
 using Launcher.Core;
+using Launcher.Infrastructure;
 
 namespace Launcher.Desktop;
 
@@ -20,9 +21,9 @@ internal sealed class Program
         }
 
         // Only a combined runtime switches game, and only to a supported one.
-        if (Infrastructure.LauncherProductProfile.IsCombinedRuntime && CombinedLauncherRouter.IsSupportedGame(requestedGame))
+        if (LauncherProductProfile.IsCombinedRuntime && CombinedLauncherRouter.IsSupportedGame(requestedGame))
         {
-            Infrastructure.LauncherProductProfile.SelectRuntimeGame(requestedGame);
+            LauncherProductProfile.SelectRuntimeGame(requestedGame);
         }
 
         // Strips every routing argument, matched case-insensitively, so the app and Avalonia see

@@ -41,7 +41,7 @@ public static class LauncherTempCleanup
                 var modified = Directory.GetLastWriteTimeUtc(dir);
                 // An age exactly equal to maxAge counts as stale; for example, with maxAge of 24
                 // h, a directory last written 25 h ago is deleted.
-                if (now - (DateTimeOffset)modified < maxAge)
+                if (now - modified < maxAge)
                 {
                     continue;
                 }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net.Http;
 using System.Security.Cryptography;
+using System.Text;
 using System.Runtime.CompilerServices;
 using Launcher.Core.Abstractions;
 using System.IO.Compression;
@@ -30,7 +31,7 @@ public sealed class LauncherUpdateApplier
     /// the swap script. The caller should shut down immediately after this returns.
     /// </summary>
     public async Task ApplyAsync(
-        Core.Abstractions.UpdateCheckResult update,
+        UpdateCheckResult update,
         IProgress<double>? progress = null,
         CancellationToken cancellationToken = default)
     {
@@ -149,7 +150,7 @@ public sealed class LauncherUpdateApplier
     {
         // Wait for the launcher to exit, then overwrite the installed files and relaunch.
         // robocopy returns non-zero on success too, so we never fail the script on it.
-        var script = new System.Text.StringBuilder();
+        var script = new StringBuilder();
         script.AppendLine("@echo off");
         script.AppendLine("setlocal");
         script.AppendLine(":wait");

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Launcher.Core.Abstractions;
+using Launcher.Core.Models;
 
 namespace Launcher.Infrastructure;
 
@@ -11,7 +12,7 @@ public static class MemoryDiagnostics
         IDiagnosticLogger logger,
         string checkpoint,
         long? allocatedBytesAtStart = null,
-        Core.Models.CompactServerCatalogue? catalogue = null)
+        CompactServerCatalogue? catalogue = null)
     {
         using var process = Process.GetCurrentProcess();
         process.Refresh();
@@ -23,7 +24,7 @@ public static class MemoryDiagnostics
         var catalogueText = catalogue is null
             ? ""
             : $"; catalogue={catalogue.Count}; " +
-              $"pools=" +
+              "pools=" +
               $"names:{catalogue.PoolSizes.Names}," +
               $"hosts:{catalogue.PoolSizes.Hosts}," +
               $"regions:{catalogue.PoolSizes.Regions}," +

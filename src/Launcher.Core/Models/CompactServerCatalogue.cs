@@ -1002,7 +1002,7 @@ public sealed partial class CompactServerCatalogue
             byte modCount,
             byte flags,
             byte tags = 0,
-            ushort queue = ushort.MaxValue)
+            ushort queue = NoQueue)
         {
             Id = id;
             TextId = textId;
@@ -1797,7 +1797,7 @@ public sealed partial class CompactServerCatalogue
                 if (recent != 0)
                     return recent;
             }
-            else if (filter.View == default(CatalogueView))
+            else if (filter.View == CatalogueView.All)
             {
                 // Operands are swapped so true sorts before false: favourites come first in the
                 // default view.

@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace Launcher.Core.Steam;
 
 /// <summary>
@@ -52,7 +54,7 @@ public static class SteamLibraryLocator
             try
             {
                 var text = File.ReadAllText(libraryFile);
-                foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(text, "\"path\"\\s+\"([^\"]+)\""))
+                foreach (Match match in Regex.Matches(text, "\"path\"\\s+\"([^\"]+)\""))
                 {
                     // Doubled backslashes in the file, as in D:\\Games, become single ones before
                     // the existence check.

@@ -351,7 +351,6 @@ public class SteamWorkshopContentService : IWorkshopContentService, IDisposable
         // check between mods.
         for (var i = 0; i < missing.Count; i++)
         {
-            var ct = cancellationToken;
             var mod = missing[i];
             yield return new WorkshopDownloadProgress(
                 mod.ExternalId,
@@ -361,7 +360,7 @@ public class SteamWorkshopContentService : IWorkshopContentService, IDisposable
 
             // Each id gets a separate SteamCMD run with an anonymous login. The result rests only
             // on the exit code being zero.
-            var ok = await RunSteamCmdDownloadAsync(mod.ExternalId, ct);
+            var ok = await RunSteamCmdDownloadAsync(mod.ExternalId, cancellationToken);
             if (!ok)
             {
                 yield return new WorkshopDownloadProgress(

@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Launcher.Core;
 using Launcher.Core.Models;
@@ -19,9 +20,9 @@ internal static class Arma3PasswordPrompt
     {
         var completion = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
         var password = new TextBox { PasswordChar = '●', PlaceholderText = "Server password", MinWidth = 320 };
-        var validation = new TextBlock { Text = "", IsVisible = false, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
-        var join = new Button { Content = "Join", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch, MinWidth = 100 };
-        var cancel = new Button { Content = "Cancel", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch, MinWidth = 100 };
+        var validation = new TextBlock { Text = "", IsVisible = false, TextWrapping = TextWrapping.Wrap };
+        var join = new Button { Content = "Join", HorizontalAlignment = HorizontalAlignment.Stretch, MinWidth = 100 };
+        var cancel = new Button { Content = "Cancel", HorizontalAlignment = HorizontalAlignment.Stretch, MinWidth = 100 };
         var buttons = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("*,*"),
@@ -33,7 +34,7 @@ internal static class Arma3PasswordPrompt
 
         var content = new StackPanel
         {
-            Margin = new Avalonia.Thickness(20),
+            Margin = new Thickness(20),
             Spacing = 12,
             Children =
             {
@@ -41,12 +42,12 @@ internal static class Arma3PasswordPrompt
                 {
                     Text = "Password required",
                     FontSize = 20,
-                    FontWeight = Avalonia.Media.FontWeight.SemiBold
+                    FontWeight = FontWeight.SemiBold
                 },
                 new TextBlock
                 {
                     Text = $"“{serverName}” requires an Arma 3 server password. It is used once for this launch and is not saved.",
-                    TextWrapping = Avalonia.Media.TextWrapping.Wrap
+                    TextWrapping = TextWrapping.Wrap
                 },
                 password,
                 validation,
@@ -94,7 +95,7 @@ internal static class Arma3PasswordPrompt
         cancel.Click += (_, _) => Complete(null);
         window.Closed += (_, _) => completion.TrySetResult(null);
 
-        if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime &&
+        if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime &&
             lifetime.MainWindow is not null)
         {
             window.ShowDialog(lifetime.MainWindow);
@@ -103,7 +104,7 @@ internal static class Arma3PasswordPrompt
         {
             window.Show();
         }
-        Avalonia.Threading.Dispatcher.UIThread.Post(
+        Dispatcher.UIThread.Post(
             () => password.Focus());
         return await completion.Task;
     }

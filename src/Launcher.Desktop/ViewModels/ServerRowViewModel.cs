@@ -64,7 +64,7 @@ public partial class ServerRowViewModel : ObservableObject
 
     public string MetaLine => $"{GameName} · {Map} · {Region}";
 
-    public bool IsOnline => string.Equals(State, "online", System.StringComparison.OrdinalIgnoreCase);
+    public bool IsOnline => string.Equals(State, "online", StringComparison.OrdinalIgnoreCase);
 
     public string OnlineLabel => IsOnline ? "Online" : State;
 
@@ -117,18 +117,18 @@ public partial class ServerRowViewModel : ObservableObject
             return false;
         }
 
-        return name.Contains("mod", System.StringComparison.OrdinalIgnoreCase) ||
-               name.Contains("loot", System.StringComparison.OrdinalIgnoreCase) ||
-               name.Contains("trader", System.StringComparison.OrdinalIgnoreCase) ||
-               name.Contains("stalker", System.StringComparison.OrdinalIgnoreCase) ||
-               name.Contains("pve", System.StringComparison.OrdinalIgnoreCase) ||
-               name.Contains("pvp", System.StringComparison.OrdinalIgnoreCase) ||
-               name.Contains("helis", System.StringComparison.OrdinalIgnoreCase) ||
-               name.Contains("boats", System.StringComparison.OrdinalIgnoreCase) ||
-               name.Contains("group", System.StringComparison.OrdinalIgnoreCase) ||
-               name.Contains("base", System.StringComparison.OrdinalIgnoreCase) ||
-               name.Contains("no bases", System.StringComparison.OrdinalIgnoreCase) ||
-               name.Contains("map", System.StringComparison.OrdinalIgnoreCase) ||
-               name.Contains("event", System.StringComparison.OrdinalIgnoreCase);
+        return name.Contains("mod", StringComparison.OrdinalIgnoreCase) ||
+               name.Contains("loot", StringComparison.OrdinalIgnoreCase) ||
+               name.Contains("trader", StringComparison.OrdinalIgnoreCase) ||
+               name.Contains("stalker", StringComparison.OrdinalIgnoreCase) ||
+               name.Contains("pve", StringComparison.OrdinalIgnoreCase) ||
+               name.Contains("pvp", StringComparison.OrdinalIgnoreCase) ||
+               name.Contains("helis", StringComparison.OrdinalIgnoreCase) ||
+               name.Contains("boats", StringComparison.OrdinalIgnoreCase) ||
+               name.Contains("group", StringComparison.OrdinalIgnoreCase) ||
+               name.Contains("base", StringComparison.OrdinalIgnoreCase) ||
+               name.Contains("no bases", StringComparison.OrdinalIgnoreCase) ||
+               name.Contains("map", StringComparison.OrdinalIgnoreCase) ||
+               name.Contains("event", StringComparison.OrdinalIgnoreCase);
     }
 }

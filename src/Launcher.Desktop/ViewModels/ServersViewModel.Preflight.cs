@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using CommunityToolkit.Mvvm.Input;
 using Launcher.Api;
 using Launcher.Core.Abstractions;
@@ -238,7 +239,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
     {
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            Process.Start(new ProcessStartInfo
             {
                 FileName = "steam://open/downloads",
                 UseShellExecute = true
@@ -540,8 +541,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         }
 
         // 5. Required mods and free disk space.
-        var emptyPlan = WorkshopModPlan.Empty;
-        var plan = emptyPlan;
+        var plan = WorkshopModPlan.Empty;
         if (manifest is not null)
         {
             IWorkshopContentService? workshop = manifest.GameId.ToLowerInvariant() switch
@@ -613,7 +613,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
                     ? $"Ready to join {gameName}; the server password will be requested at launch."
                     : $"Ready to join {gameName}.";
 
-        return new ServerPreflightResult(row.Id, (IReadOnlyList<PreflightCheck>)checks, plan, !blocked,
+        return new ServerPreflightResult(row.Id, checks, plan, !blocked,
             canPrepare, summary);
     }
 

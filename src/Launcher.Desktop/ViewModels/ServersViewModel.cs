@@ -178,13 +178,9 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         _logger = new FileDiagnosticLogger();
         _workshop = new DayZWorkshopContentService(allowAnonymousFallback: true);
 
-        var joinVerifier = new LaunchManifestVerifier(
-            LauncherTrustedKeys.ManifestPublicKeys,
-            allowInsecureMissingSignatures: false);
-
         _orchestrator = new GameLaunchOrchestrator(
             _api,
-            joinVerifier,
+            _joinManifestVerifier,
             new IGameLaunchAdapter[]
             {
                 new DayZLaunchAdapter(BuildUserLaunchOptions),

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Launcher.Api;
 using Launcher.Core.Abstractions;
 using Launcher.GameAdapters.Arma3;
 using Launcher.GameAdapters.DayZ;
@@ -156,7 +157,7 @@ public partial class SettingsViewModel : ViewModelBase
 
     private void RefreshLaunchPreview()
     {
-        var parts = new List<string> { _productProfile.IsArma3 ? "arma3launcher.exe" : "DayZ_BE.exe" };
+        var parts = new List<string> { _productProfile.IsArma3 ? Arma3InstallDetector.LauncherExecutable : DayZInstallDetector.BattlEyeExecutable };
         if (_productProfile.IsArma3) { parts.Add("-noLauncher"); parts.Add("-useBE"); }
         else { parts.Add("-exe"); parts.Add("DayZ_x64.exe"); }
         if (_productProfile.IsDayZ)
@@ -320,13 +321,13 @@ public partial class SettingsViewModel : ViewModelBase
             else
             {
                 installCandidates = DayZPaths.CandidateInstallDirectories()
-                    .Where(path => File.Exists(Path.Combine(path, "DayZ_BE.exe")))
+                    .Where(path => File.Exists(Path.Combine(path, DayZInstallDetector.BattlEyeExecutable)))
                     .ToArray();
             }
 
             var output = await _diagnostics.CreateAsync(
                 version: LauncherVersion.Current,
-                apiBase: "https://api.valrora.example",
+                apiBase: LauncherApiDefaults.ProductionBaseUrl,
                 gameInstallCandidates: installCandidates);
             StatusMessage = $"Diagnostics saved to {output}";
             if (OperatingSystem.IsWindows())

@@ -415,7 +415,7 @@ public partial class ShellViewModel : ViewModelBase, IDisposable
                 UpdateBanner = $"Update {update.LatestVersion} available (you have {CurrentVersion}).";
                 UpdateStatus = string.IsNullOrWhiteSpace(update.Notes)
                     ? (CanApplyUpdates ? "Ready to install" : "Ready to download")
-                    : update.Notes!;
+                    : update.Notes;
                 UpdateCheckStatus = "";
                 HasUpdateCheckStatus = false;
                 return;
