@@ -60,8 +60,7 @@ public static class DayZPaths
             var rootPath = Path.GetPathRoot(Path.GetFullPath(writableRoot));
             if (string.IsNullOrWhiteSpace(rootPath))
                 return null;
-            var drive = new DriveInfo(rootPath);
-            return drive.AvailableFreeSpace;
+            return new DriveInfo(rootPath).AvailableFreeSpace;
         }
         catch
         {

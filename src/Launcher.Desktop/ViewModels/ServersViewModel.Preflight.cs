@@ -432,7 +432,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         var gameName = row.GameName;
         var passwordRequired = false;
 
-        // 1. Catalogue / configuration.
+        // Catalogue / configuration.
         if (!await IsGameEnabledForLauncherAsync(gameId, ct))
         {
             checks.Add(new PreflightCheck("game-enabled", gameName, PreflightCheckState.Block,
@@ -445,7 +445,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
                 $"{gameName} is enabled for this launcher."));
         }
 
-        // 2. Game ownership.
+        // Game ownership.
         var accessBlock = _accessPolicy.GetAccessBlockReason(gameId);
         if (accessBlock is not null)
         {
@@ -475,7 +475,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             }
         }
 
-        // 3. Local install detection.
+        // Local install detection.
         IGameInstallDetector? detector = gameId.ToLowerInvariant() switch
         {
             "dayz" => _joinInstallDetector,
@@ -504,7 +504,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             }
         }
 
-        // 4. Server manifest and its verification.
+        // Server manifest and its verification.
         LaunchManifest? manifest = null;
         try
         {
@@ -540,7 +540,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             blocked = true;
         }
 
-        // 5. Required mods and free disk space.
+        // Required mods and free disk space.
         var plan = WorkshopModPlan.Empty;
         if (manifest is not null)
         {
