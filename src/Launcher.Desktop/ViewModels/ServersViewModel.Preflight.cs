@@ -51,7 +51,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-            var detectedInstall = await _joinInstallDetector.DetectAsync(cts.Token);
+            var detectedInstall = await _joinDayZInstallDetector.DetectAsync(cts.Token);
             if (detectedInstall is null || SelectedServer?.Id != selectedServerId)
             {
                 RestoreBasePreflight(baseCanLaunch);
@@ -96,7 +96,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-            var detectedInstall = await _joinInstallDetector.DetectAsync(cts.Token);
+            var detectedInstall = await _joinDayZInstallDetector.DetectAsync(cts.Token);
             if (detectedInstall is null) return true;
 
             var status = await GetDayZUpdateStatusAsync(detectedInstall.InstallPath, cts.Token, force: true);
@@ -478,7 +478,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         // Local install detection.
         IGameInstallDetector? detector = gameId.ToLowerInvariant() switch
         {
-            "dayz" => _joinInstallDetector,
+            "dayz" => _joinDayZInstallDetector,
             "arma3" => _joinArma3InstallDetector,
             _ => null,
         };

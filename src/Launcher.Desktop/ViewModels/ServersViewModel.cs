@@ -84,7 +84,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
     [ObservableProperty] private bool _isArma3Available = true;
 
     private readonly ServerVisitSnapshotStore _visitSnapshots = new();
-    private readonly DayZInstallDetector _joinInstallDetector = new();
+    private readonly DayZInstallDetector _joinDayZInstallDetector = new();
     private readonly Arma3InstallDetector _joinArma3InstallDetector = new();
     private readonly Arma3WorkshopContentService _arma3Workshop = new();
     private readonly LaunchManifestVerifier _joinManifestVerifier = new(
@@ -195,7 +195,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             },
             installDetectors: new IGameInstallDetector[]
             {
-                _joinInstallDetector,
+                _joinDayZInstallDetector,
                 _joinArma3InstallDetector
             },
             forceWorkshopDownloads: () => SettingsStore.Current.ForceWorkshopDownloads,

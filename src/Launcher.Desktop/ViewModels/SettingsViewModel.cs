@@ -58,9 +58,9 @@ public partial class SettingsViewModel : ViewModelBase
             _ = LoadAsync();
     }
 
-    public string GameDisplayName => _productProfile.GameDisplayName;
-    public bool IsDayZ => _productProfile.IsDayZ;
-    public bool IsArma3 => _productProfile.IsArma3;
+    public string GameDisplayName => ProductProfile.GameDisplayName;
+    public bool IsDayZ => ProductProfile.IsDayZ;
+    public bool IsArma3 => ProductProfile.IsArma3;
     public string SettingsIntro => IsDayZ
         ? "Most people only need a player name. TALDANO handles the server address, mods and BattlEye automatically."
         : "TALDANO handles the server address, Workshop mods and BattlEye automatically for Arma 3.";
@@ -157,10 +157,10 @@ public partial class SettingsViewModel : ViewModelBase
 
     private void RefreshLaunchPreview()
     {
-        var parts = new List<string> { _productProfile.IsArma3 ? Arma3InstallDetector.LauncherExecutable : DayZInstallDetector.BattlEyeExecutable };
-        if (_productProfile.IsArma3) { parts.Add("-noLauncher"); parts.Add("-useBE"); }
+        var parts = new List<string> { ProductProfile.IsArma3 ? Arma3InstallDetector.LauncherExecutable : DayZInstallDetector.BattlEyeExecutable };
+        if (ProductProfile.IsArma3) { parts.Add("-noLauncher"); parts.Add("-useBE"); }
         else { parts.Add("-exe"); parts.Add("DayZ_x64.exe"); }
-        if (_productProfile.IsDayZ)
+        if (ProductProfile.IsDayZ)
         {
             if (!string.IsNullOrWhiteSpace(PlayerName)) parts.Add($"-name={PreviewToken(PlayerName)}");
             if (!string.IsNullOrWhiteSpace(ProfilesPath)) parts.Add("-profiles=…");
@@ -169,7 +169,7 @@ public partial class SettingsViewModel : ViewModelBase
         if (NoSplash) parts.Add("-noSplash");
         if (NoPause) parts.Add("-noPause");
         if (Windowed) parts.Add("-window");
-        if (_productProfile.IsDayZ && DoLogs) parts.Add("-doLogs");
+        if (ProductProfile.IsDayZ && DoLogs) parts.Add("-doLogs");
         LaunchPreview = string.Join(' ', parts);
     }
 
@@ -178,7 +178,7 @@ public partial class SettingsViewModel : ViewModelBase
         _loadingSettings = true;
         try
         {
-            PlayerName = _productProfile.IsDayZ ? "Survivor" : "";
+            PlayerName = ProductProfile.IsDayZ ? "Survivor" : "";
             ProfilesPath = "";
             SkipIntro = true;
             NoSplash = true;
@@ -208,7 +208,7 @@ public partial class SettingsViewModel : ViewModelBase
         }
     }
 
-    private static readonly LauncherProductProfile _productProfile = LauncherProductProfile.Current;
+    private static readonly LauncherProductProfile ProductProfile = LauncherProductProfile.Current;
 
     [RelayCommand]
     private async Task SaveAsync()
@@ -313,7 +313,7 @@ public partial class SettingsViewModel : ViewModelBase
         try
         {
             string[] installCandidates;
-            if (_productProfile.IsArma3)
+            if (ProductProfile.IsArma3)
             {
                 var install = await new Arma3InstallDetector().DetectAsync();
                 installCandidates = install is null ? [] : [install.InstallPath];
