@@ -10,7 +10,6 @@
  */
 using System.Net;
 using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using Launcher.Core.Models;

@@ -8,8 +8,6 @@
  * workshop services and install detectors are each looked up by the manifest's game id, ignoring
  * case.
  */
-using System.Collections.Concurrent;
-using System.Text.Json;
 using Launcher.Api;
 using Launcher.Core.Abstractions;
 using Launcher.Core.Models;

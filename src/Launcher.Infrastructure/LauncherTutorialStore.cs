@@ -1,5 +1,3 @@
-using Launcher.Core.Models;
-
 namespace Launcher.Infrastructure;
 
 /// <summary>

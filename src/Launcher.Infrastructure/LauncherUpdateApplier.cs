@@ -1,8 +1,6 @@
 using System.Diagnostics;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
-using System.Runtime.CompilerServices;
 using Launcher.Core.Abstractions;
 using System.IO.Compression;
 

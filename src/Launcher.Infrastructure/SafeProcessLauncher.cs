@@ -7,7 +7,6 @@
  * finishes, and disposes the process, when the game exits.
  */
 using System.Diagnostics;
-using System.Linq;
 using Launcher.Core.Abstractions;
 using Launcher.Core.Models;
 

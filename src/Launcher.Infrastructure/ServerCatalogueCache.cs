@@ -6,7 +6,6 @@
  * compressed JSON, the plain JSON and finally the legacy locations. Anything imported from a JSON
  * or legacy source is rewritten as binary, and a failed rewrite still returns the loaded data.
  */
-using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text.Json;
 using Launcher.Core.Models;

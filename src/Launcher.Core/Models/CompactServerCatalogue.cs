@@ -10,8 +10,6 @@
  * binary layout that must be read in exactly the order it is written.
  */
 using System.Buffers;
-using System.IO;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;

@@ -1,16 +1,9 @@
-using System;
-using System.Security.Cryptography;
-using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using CommunityToolkit.Mvvm.ComponentModel;
-using Launcher.Core;
-using Launcher.Core.Models;
-using Launcher.GameAdapters.Arma3;
 
 namespace Launcher.Desktop.ViewModels;
 

@@ -1,12 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
-using Avalonia.Threading;
 using Launcher.Core.Models;
-using Launcher.Desktop.Services;
 
 namespace Launcher.Desktop.ViewModels;
 

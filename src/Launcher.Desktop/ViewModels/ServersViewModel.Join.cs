@@ -1,8 +1,5 @@
-using Avalonia.Threading;
-using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Launcher.Core;
-using Launcher.Core.Abstractions;
 using Launcher.Core.Models;
 using Launcher.GameAdapters.Arma3;
 using Launcher.GameAdapters.DayZ;

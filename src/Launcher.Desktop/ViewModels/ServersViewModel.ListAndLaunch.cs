@@ -1,14 +1,10 @@
 using System.Collections.ObjectModel;
-using System.Collections.Concurrent;
 using System.Runtime;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
-using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Launcher.Api;
-using Launcher.Core.Abstractions;
 using Launcher.Core.Models;
 using Launcher.Infrastructure;
 

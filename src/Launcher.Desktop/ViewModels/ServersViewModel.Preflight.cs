@@ -4,10 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using Launcher.Api;
 using Launcher.Core.Abstractions;
 using Launcher.Core.Models;
-using Launcher.Core.Security;
-using Launcher.GameAdapters.Arma3;
 using Launcher.GameAdapters.DayZ;
-using Launcher.Infrastructure;
 
 namespace Launcher.Desktop.ViewModels;
 

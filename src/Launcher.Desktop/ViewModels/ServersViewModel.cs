@@ -1,7 +1,5 @@
 using System.Collections.ObjectModel;
-using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using Launcher.Api;
 using Launcher.Core.Abstractions;
 using Launcher.Core.Models;

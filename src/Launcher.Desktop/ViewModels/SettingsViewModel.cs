@@ -2,7 +2,6 @@ using System.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Launcher.Api;
-using Launcher.Core.Abstractions;
 using Launcher.GameAdapters.Arma3;
 using Launcher.GameAdapters.DayZ;
 using Launcher.Infrastructure;

@@ -1,4 +1,3 @@
-using Launcher.Desktop;
 using Launcher.Desktop.Services;
 using Launcher.Desktop.ViewModels;
 using Launcher.Infrastructure;

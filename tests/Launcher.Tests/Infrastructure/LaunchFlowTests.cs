@@ -2,7 +2,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Launcher.Api;
-using Launcher.Core.Abstractions;
 using Launcher.Core.Models;
 using Launcher.Core.Security;
 using Launcher.GameAdapters.Arma3;
