@@ -29,7 +29,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        var row = Servers.FirstOrDefault(s => s.Id == serverId);
+        var row = Servers.FirstOrDefault(server => server.Id == serverId);
         if (row is null)
         {
             if (_catalogue.TryGet(serverId, out var cachedServer) && cachedServer is not null)

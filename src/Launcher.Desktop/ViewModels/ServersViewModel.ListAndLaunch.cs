@@ -319,7 +319,7 @@ public partial class ServersViewModel : ViewModelBase, IDisposable
         IsEmpty = Servers.Count == 0;
         if (selectedId is not null)
         {
-            SelectedServer = Servers.FirstOrDefault(r => r.Id == selectedId);
+            SelectedServer = Servers.FirstOrDefault(server => server.Id == selectedId);
         }
 
         if (!_showcaseMode)
