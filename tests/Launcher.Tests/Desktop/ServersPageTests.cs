@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -67,9 +68,16 @@ public sealed class ServersPageTests(PlatformStandIn platform)
         Assert.Equal((0, 5), (servers.ActiveFilterCount, servers.Servers.Count));
 
         // Typing while the catalogue syncs keeps the synced catalogue and ends the loading.
-        var syncing = servers.RefreshCommand.ExecuteAsync(null);
-        servers.Search = "livonia";
-        await syncing;
+        void TypeWhileSyncing(object? sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(servers.Status) && servers.Status.StartsWith("Syncing catalogue…"))
+            {
+                servers.PropertyChanged -= TypeWhileSyncing;
+                servers.Search = "livonia";
+            }
+        }
+        servers.PropertyChanged += TypeWhileSyncing;
+        await servers.RefreshCommand.ExecuteAsync(null);
         Assert.False(servers.IsLoading);
         Assert.StartsWith("8 servers · cached for offline search · showing 1", servers.Status);
         servers.Search = "";
